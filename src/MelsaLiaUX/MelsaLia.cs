@@ -1,0 +1,26 @@
+using CommonUtils;
+using TorsaZo.Models;
+using CommonUtils.OsCommandLine;
+using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
+using static BootstrapperUX.Models.InstallBundle;
+using static BootstrapperUX.Models.UWDInstallBundle;
+using BootstrapperUX;
+using BootstrapperUX.Models;
+
+namespace TorsaZo
+{
+    /// <summary>
+    /// BootstrapperApplication class for custom WPF UX
+    /// </summary>
+    public class MelsaLia : UWDBootstrapper
+    {
+        /// <summary>
+        /// Method to initialize the UWDInstallBundle
+        /// </summary>
+        /// <param name="cmdParser"></param>
+        protected override void InitializeModel(CommandLineParser cmdParser)
+        {
+            base.Model = new TorritixUWDInstallBundle(this, cmdParser);
+        }
+    }
+}
