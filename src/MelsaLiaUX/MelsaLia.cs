@@ -7,6 +7,8 @@ using static BootstrapperUX.Models.UWDInstallBundle;
 using BootstrapperUX;
 using BootstrapperUX.Models;
 
+[assembly: BootstrapperApplication(typeof(TorsaZo.MelsaLia))]
+
 namespace TorsaZo
 {
     /// <summary>

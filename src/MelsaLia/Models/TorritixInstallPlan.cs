@@ -89,9 +89,10 @@ namespace MelsaLia.Models
                     r.Name = r.Name.TrimEnd('\\');
                     r.DisplayName = r.DisplayName.TrimEnd('\\');
 
-                    string registrykeyPath = Path.GetDirectoryName(r.Name.Replace("HKEY_LOCAL_MACHINE\\", ""));
-                    string registrykeyname = Path.GetFileName(r.Name);
-                    string registrykeydisplayname = Path.GetFileName(r.DisplayName);
+                    string registrykeyFullPath = r.Name.Replace("HKEY_LOCAL_MACHINE\\", "");
+                    string registrykeyPath = registrykeyFullPath.Substring(0, Math.Max(registrykeyFullPath.LastIndexOf('\\'), 0));
+                    string registrykeyname = r.Name.Substring(r.Name.LastIndexOf('\\') + 1);
+                    string registrykeydisplayname = r.DisplayName.Substring(r.DisplayName.LastIndexOf('\\') + 1);
 
                     this.m_model.Engine.StringVariables[TORRITIX_REG_KEY] = registrykeyPath;
                     this.m_model.Engine.StringVariables[TORRITIX_NAME] = registrykeyname;
