@@ -33,8 +33,8 @@ namespace BootstrapperUX
             InitializeModel(new CommandLineParser(Command.CommandLine));
 #pragma warning restore CS0618
             DetectComplete += (sender, e) => m_phaseComplete.Set();
-            PlanComplete += (sender, e) => m_phaseComplete.Set();
-            ApplyComplete += (sender, e) => m_phaseComplete.Set();
+            PlanComplete += (sender, e) => OnPhaseComplete(e.Status);
+            ApplyComplete += (sender, e) => OnPhaseComplete(e.Status);
 
             Model.LoadConfiguration();
             Engine.Detect();
@@ -55,6 +55,16 @@ namespace BootstrapperUX
                 Log.Message(Model.ResultMessage);
             }
             Engine.Quit((int)Model.ReturnCode);
+        }
+
+        private void OnPhaseComplete(int status)
+        {
+            if (status < 0)
+            {
+                Model.Result = InstallBundle.InstallBundleResult.FAILED;
+                Model.ReturnCode = ReturnCode.ERROR;
+            }
+            m_phaseComplete.Set();
         }
     }
 }
