@@ -1,7 +1,6 @@
 namespace MelsaLia.Models
 {
     using System;
-    using System.IO;
     using BootstrapperUX.Models;
     using BootstrapperUX.Models.InstallerHandlers;
     using TorsaZo.Models;
@@ -96,7 +95,7 @@ namespace MelsaLia.Models
 
                     this.m_model.Engine.StringVariables[TORRITIX_REG_KEY] = registrykeyPath;
                     this.m_model.Engine.StringVariables[TORRITIX_NAME] = registrykeyname;
-                    this.m_model.Engine.StringVariables[TORRITIX_NAME_VALUE] = this.m_model.Version.ToString();
+                    this.m_model.Engine.StringVariables[TORRITIX_NAME_VALUE] = this.m_model.Version;
                     this.m_model.Engine.StringVariables[TORRITIX_DISPLAYNAME] = registrykeydisplayname;
                     this.m_model.Engine.StringVariables[TORRITIX_DISPLAYNAME_VALUE] = this.m_model.Bundle.DisplayName;
                 }

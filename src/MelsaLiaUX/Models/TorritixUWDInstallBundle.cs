@@ -36,7 +36,7 @@ namespace TorsaZo.Models
         /// <param name="cmdParser"></param>
         public TorritixUWDInstallBundle(UWDBootstrapper bootstrapper, CommandLineParser cmdParser) : base(bootstrapper, cmdParser)
         {
-           m_installEventHandlers["InstallPlan"] = new global::MelsaLia.Models.TorritixInstallPlan(this);
+           m_installEventHandlers["InstallPlan"] = new TorritixInstallPlan(this);
         }
         /// <summary>
         /// Performs signature check of DLL in withe the bootstrapper and
