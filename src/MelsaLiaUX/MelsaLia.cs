@@ -1,11 +1,7 @@
-using CommonUtils;
 using TorsaZo.Models;
 using CommonUtils.OsCommandLine;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
-using static BootstrapperUX.Models.InstallBundle;
-using static BootstrapperUX.Models.UWDInstallBundle;
 using BootstrapperUX;
-using BootstrapperUX.Models;
 
 [assembly: BootstrapperApplication(typeof(TorsaZo.MelsaLia))]
 

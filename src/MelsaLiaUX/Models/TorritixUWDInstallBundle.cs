@@ -1,16 +1,12 @@
 using BootstrapperUX;
 using BootstrapperUX.Models;
-using BootstrapperUX.Models.InstallerHandlers;
 using CommonUtils.OsCommandLine;
 using MelsaLia.Models;
 using Torritix_CommonUtils.Security;
 using Torritix_CommonUtils;
-using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
-using static BootstrapperUX.Models.InstallBundle;
-using static BootstrapperUX.Models.UWDInstallBundle;
 
 namespace TorsaZo.Models
 {
