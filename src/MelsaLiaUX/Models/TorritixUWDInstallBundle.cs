@@ -35,7 +35,7 @@ namespace TorsaZo.Models
            m_installEventHandlers["InstallPlan"] = new TorritixInstallPlan(this);
         }
         /// <summary>
-        /// Performs signature check of DLL in withe the bootstrapper and
+        /// Performs signature check of the DLL shipped with the bootstrapper and
         /// if successful will validate machine during the PreInstall hook
         /// event.
         /// </summary>
